@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace EvviRex.FSUtils
 {
@@ -41,27 +42,11 @@ namespace EvviRex.FSUtils
 		}
 		public int Triangles
 		{
-			get
-			{
-				int sum = 0;
-				foreach (StatisticsPart p in this.PartList)
-				{
-					sum += p.Triangles;
-				}
-				return sum;
-			}
+			get { return this.PartList.Sum(p => p.Triangles); }
 		}
 		public int Vertices
 		{
-			get
-			{
-				int sum = 0;
-				foreach (StatisticsPart p in this.PartList)
-				{
-					sum += p.Vertices;
-				}
-				return sum;
-			}
+			get { return this.PartList.Sum(p => p.Vertices); }
 		}
 	}
 
