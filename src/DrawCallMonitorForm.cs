@@ -262,7 +262,7 @@ namespace EvviRex.DrawCallMonitor
 				e.Effect = DragDropEffects.All;
 			}
 		}
-		private void listView1_ColumnClick(object sender, ColumnClickEventArgs e)
+		private void lstStats_ColumnClick(object sender, ColumnClickEventArgs e)
 		{
 			// Kept in a field so the sort is reapplied after reloads and detail toggles.
 			this.sortByColumn = e.Column;
@@ -438,7 +438,7 @@ namespace EvviRex.DrawCallMonitor
 			this.lstStats.TabIndex = 3;
 			this.lstStats.UseCompatibleStateImageBehavior = false;
 			this.lstStats.View = System.Windows.Forms.View.Details;
-			this.lstStats.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.listView1_ColumnClick);
+			this.lstStats.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.lstStats_ColumnClick);
 			// 
 			// lstObjects
 			// 
