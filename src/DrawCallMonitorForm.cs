@@ -29,7 +29,7 @@ namespace EvviRex.DrawCallMonitor
 		private List<ObjectStatistics> stats;
 		private int activeObject = 0;
 		/// <summary>
-		/// Needed to restore restore column sorting
+		/// Needed to restore column sorting
 		/// </summary>
 		private int sortByColumn = 0;
 		#endregion
@@ -249,14 +249,13 @@ namespace EvviRex.DrawCallMonitor
 		#region User interface stuff
 		private void DrawCallMonitorForm_DragDrop(object sender, DragEventArgs e)
 		{
-			string[] files;
-			files = (string[]) (e.Data.GetData(DataFormats.FileDrop));
+			string[] files = (string[]) e.Data.GetData(DataFormats.FileDrop);
 			// Only the first dropped file is loaded.
 			this.LoadFile(files[0]);
 		}
 		private void DrawCallMonitorForm_DragEnter(object sender, DragEventArgs e)
 		{
-			if (e.Data.GetDataPresent(DataFormats.FileDrop, false) == true)
+			if (e.Data.GetDataPresent(DataFormats.FileDrop, false))
 			{
 				// Without an effect the drop is refused and DragDrop never fires.
 				e.Effect = DragDropEffects.All;
